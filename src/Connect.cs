@@ -651,11 +651,29 @@ namespace CyriVex.ERechnung.OutlookAddin
                 + " || Nicht geprüft: " + string.Join(",", s.Skipped.ToArray());
         }
 
+        // Outlook loads every add-in listed under this key of the current user.
+        static string AddinKey(Type t)
+        {
+            return @"Software\Microsoft\Office\Outlook\Addins\" + Marshal.GenerateProgIdForType(t);
+        }
+
         [ComRegisterFunction]
-        public static void Register(Type t) { }
+        public static void Register(Type t)
+        {
+            using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(AddinKey(t)))
+            {
+                k.SetValue("FriendlyName", "QUADATO | E-Rechnung");
+                k.SetValue("Description", "Prüft PDF- und XML-Anhänge mit dem QUADATO | E-Rechnung Viewer.");
+                // 3 = load at start of Outlook and keep loaded.
+                k.SetValue("LoadBehavior", 3, Microsoft.Win32.RegistryValueKind.DWord);
+            }
+        }
 
         [ComUnregisterFunction]
-        public static void Unregister(Type t) { }
+        public static void Unregister(Type t)
+        {
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(AddinKey(t), false);
+        }
 
         internal class Saved
         {
