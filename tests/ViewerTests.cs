@@ -37,8 +37,8 @@ namespace CyriVex.ERechnung.OutlookAddin.Tests
             return f;
         }
 
-        // Runs start on a Windows Forms context and pumps until a result window opens.
-        internal static ResultForm AwaitResult(Action start)
+        // Runs start on a Windows Forms context and pumps until a window of type T opens.
+        internal static T Await<T>(Action start) where T : Form
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             start();
@@ -46,11 +46,16 @@ namespace CyriVex.ERechnung.OutlookAddin.Tests
             while (w.Elapsed < TimeSpan.FromSeconds(60))
             {
                 Application.DoEvents();
-                ResultForm f = Application.OpenForms.OfType<ResultForm>().FirstOrDefault();
+                T f = Application.OpenForms.OfType<T>().FirstOrDefault();
                 if (f != null) return f;
                 Thread.Sleep(20);
             }
-            throw new TimeoutException("no result window");
+            throw new TimeoutException("no " + typeof(T).Name);
+        }
+
+        internal static ResultForm AwaitResult(Action start)
+        {
+            return Await<ResultForm>(start);
         }
 
         internal static IEnumerable<Control> All(Control c)
