@@ -59,7 +59,7 @@ namespace CyriVex.ERechnung.OutlookAddin.Tests
             Array custom = new object[0];
             ((IDTExtensibility2)connect).OnConnection(app, 1, null, ref custom);
             var explorer = new Outlook.Explorer { Selection = new Outlook.Selection(first, second) };
-            ResultForm form = Files.AwaitResult(() => connect.OnCheckMail(new Outlook.RibbonControl { Id = "quadatoMailH", Context = explorer }));
+            ResultForm form = Files.Await<ResultForm>(() => connect.OnCheckMail(new Outlook.RibbonControl { Id = "quadatoMailH", Context = explorer }));
             try
             {
                 List<string> labels = Files.All(form).OfType<Label>().Select(l => l.Text).ToList();
@@ -75,7 +75,7 @@ namespace CyriVex.ERechnung.OutlookAddin.Tests
         {
             Outlook.MailItem mail = Mail("Rechnung März", false, File("rechnung.xml", Files.Invoice("R-8", "")));
             var group = new List<string> { Files.Write("rechnung.xml", Files.Invoice("R-8", "")) };
-            ResultForm form = Files.AwaitResult(() => Checker.Run(new List<List<string>> { group }, new List<object> { mail }, new List<string>()));
+            ResultForm form = Files.Await<ResultForm>(() => Checker.Run(new List<List<string>> { group }, new List<object> { mail }, new List<string>()));
             try
             {
                 Files.All(form).OfType<Button>().Single(b => b.Text == "Prüfbericht kopieren").PerformClick();
@@ -93,7 +93,7 @@ namespace CyriVex.ERechnung.OutlookAddin.Tests
         {
             Outlook.MailItem mail = Mail("Rechnung", html, File("rechnung.xml", Files.Invoice("R-7", "04011000-1234512345-07")));
             var group = new List<string> { Files.Write("rechnung.xml", Files.Invoice("R-7", "04011000-1234512345-07")) };
-            ResultForm form = Files.AwaitResult(() => Checker.Run(new List<List<string>> { group }, new List<object> { mail }, new List<string>()));
+            ResultForm form = Files.Await<ResultForm>(() => Checker.Run(new List<List<string>> { group }, new List<object> { mail }, new List<string>()));
             Outlook.MailWindow window = null;
             try
             {

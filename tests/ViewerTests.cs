@@ -53,11 +53,6 @@ namespace CyriVex.ERechnung.OutlookAddin.Tests
             throw new TimeoutException("no " + typeof(T).Name);
         }
 
-        internal static ResultForm AwaitResult(Action start)
-        {
-            return Await<ResultForm>(start);
-        }
-
         internal static IEnumerable<Control> All(Control c)
         {
             return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
@@ -108,7 +103,7 @@ namespace CyriVex.ERechnung.OutlookAddin.Tests
                 Files.Write("sauber.xml", Files.Invoice("R-3", "")),
                 Files.Write("scan.pdf", Files.PlainPdf)
             };
-            ResultForm form = Files.AwaitResult(() => Checker.Run(new List<List<string>> { group }, new List<object> { new object() }, new List<string>()));
+            ResultForm form = Files.Await<ResultForm>(() => Checker.Run(new List<List<string>> { group }, new List<object> { new object() }, new List<string>()));
             try
             {
                 var boxes = Files.All(form).OfType<CheckBox>().ToDictionary(b => b.Text, b => b.Checked);

@@ -84,12 +84,12 @@ namespace Outlook
             atts.Columns.Add("Anhang", 400);
             atts.SelectedIndexChanged += delegate
             {
-                var sel = new AttachmentSelection(atts.SelectedItems.Cast<ListViewItem>().Select(i => i.Tag).ToArray());
+                var sel = new AttachmentSelection(Tags(atts));
                 if (explorer != null) explorer.AttachmentSelection = sel;
                 else inspector.AttachmentSelection = sel;
             };
             atts.ContextMenuStrip.Opening += (s, e) => e.Cancel = !Fill(atts.ContextMenuStrip, atts.SelectedItems.Count == 0 ? null : "ContextMenuAttachments",
-                new AttachmentSelection(atts.SelectedItems.Cast<ListViewItem>().Select(i => i.Tag).ToArray()));
+                new AttachmentSelection(Tags(atts)));
             Controls.Add(atts);
 
             if (open == null)
@@ -101,14 +101,14 @@ namespace Outlook
                 foreach (MailItem m in list) mails.Items.Add(new ListViewItem(new[] { m.Subject, m.SenderName }) { Tag = m });
                 mails.SelectedIndexChanged += delegate
                 {
-                    var selected = mails.SelectedItems.Cast<ListViewItem>().Select(i => i.Tag).ToArray();
+                    var selected = Tags(mails);
                     explorer.Selection = new Selection(selected);
                     ShowAttachments(selected.Length > 0 ? (MailItem)selected[0] : null);
                 };
                 mails.DoubleClick += delegate { if (mails.SelectedItems.Count > 0) new Window(addin, app, null, (MailItem)mails.SelectedItems[0].Tag).Show(); };
                 mails.ContextMenuStrip.Opening += (s, e) => e.Cancel = !Fill(mails.ContextMenuStrip,
                     mails.SelectedItems.Count == 1 ? "ContextMenuMailItem" : mails.SelectedItems.Count > 1 ? "ContextMenuMultipleItems" : null,
-                    new Selection(mails.SelectedItems.Cast<ListViewItem>().Select(i => i.Tag).ToArray()));
+                    new Selection(Tags(mails)));
                 Controls.Add(mails);
             }
             else
@@ -121,6 +121,11 @@ namespace Outlook
                 ShowAttachments(open);
             }
             Controls.Add(ribbon);
+        }
+
+        static object[] Tags(ListView v)
+        {
+            return v.SelectedItems.Cast<ListViewItem>().Select(i => i.Tag).ToArray();
         }
 
         void ShowAttachments(MailItem m)
