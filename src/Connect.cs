@@ -270,7 +270,7 @@ namespace CyriVex.ERechnung.OutlookAddin
         {
             Saved sel = SaveSelectedMails(ctx, true);
             // Prefer the saved .msg copies, so the viewer gets each mail together with all its
-            // attachments.  Only when none could be saved are the single attachment files passed.
+            // attachments.  A mail whose copy failed comes as its single attachment files.
             List<string> files = sel.Mails.Count > 0 ? sel.Mails : Flat(sel.Groups);
             // Also true when the mails were saved: saveMail only writes a .msg for mails that have
             // at least one matching attachment, so no files means no mail either.
@@ -414,7 +414,8 @@ namespace CyriVex.ERechnung.OutlookAddin
                         Call(item, "SaveAs", p, 9);   // olMSGUnicode
                         s.Mails.Add(p);
                     }
-                    catch (Exception e) { Diag.Failed(e); }
+                    // A mail that cannot be saved is handed on by its attachments.
+                    catch (Exception e) { Diag.Failed(e); s.Mails.AddRange(files); }
                 }
             }
             return s;
@@ -471,8 +472,8 @@ namespace CyriVex.ERechnung.OutlookAddin
                 string sub = Path.Combine(dir, (n++).ToString());
                 Directory.CreateDirectory(sub);
                 // Cleaned with Safe; FileName may contain characters that are not allowed in
-                // paths.
-                string f = Path.Combine(sub, Safe(name));
+                // paths.  The extension stays apart, so that cutting keeps it.
+                string f = Path.Combine(sub, Safe(name.Substring(0, name.Length - ext.Length)) + Path.GetExtension(name));
                 Call(a, "SaveAsFile", f);
                 into.Add(f);
             }
@@ -493,7 +494,7 @@ namespace CyriVex.ERechnung.OutlookAddin
             // Spaces and dots at both ends are removed, since Windows drops trailing ones anyway.
             string r = sb.ToString().Trim().Trim('.');
             // Limited to 120 characters so the path stays below the Windows length limit together
-            // with the temp folder.  Cutting may separate the name from its extension.
+            // with the temp folder.  Callers add the extension after cutting.
             if (r.Length > 120) r = r.Substring(0, 120);
             // A name that is empty after cleaning (for example "...") gets a fixed fallback name.
             return r.Length == 0 ? "datei" : r;

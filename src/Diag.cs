@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Script = System.Web.Script.Serialization;
 
 namespace CyriVex.ERechnung.OutlookAddin
@@ -24,8 +25,8 @@ namespace CyriVex.ERechnung.OutlookAddin
 
         static readonly Script.JavaScriptSerializer Json = new Script.JavaScriptSerializer();
         /// <summary>
-        /// Shared by all calls; not locked, even though Failed is also called from Checker's
-        /// background thread.
+        /// Shared by all calls; the methods that write it are synchronized, since Failed is also
+        /// called from Checker's background thread.
         /// </summary>
         static readonly Dictionary<string, object> State = new Dictionary<string, object>();
 
@@ -35,6 +36,7 @@ namespace CyriVex.ERechnung.OutlookAddin
         }
 
         // Schritt 1: Outlook hat das Add-in geladen.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         internal static void Connected(object app)
         {
             // Each connection starts a fresh state.  ribbonLoaded is set to null on purpose, so
@@ -51,12 +53,14 @@ namespace CyriVex.ERechnung.OutlookAddin
         }
 
         // Schritt 2: Outlook hat das Menüband abgerufen.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         internal static void RibbonLoaded()
         {
             State["ribbonLoaded"] = Now();
             Save();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         internal static void Failed(Exception e)
         {
             Exception inner = e is TargetInvocationException && e.InnerException != null ? e.InnerException : e;
