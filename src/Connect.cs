@@ -212,13 +212,7 @@ namespace CyriVex.ERechnung.OutlookAddin
             Guard(delegate { OpenAttachment(Context(control)); });
         }
 
-        /// <summary>
-        /// A parameterless delegate of its own, used so that anonymous methods can be passed to
-        /// Guard.
-        /// </summary>
-        delegate void Action0();
-
-        static void Guard(Action0 a)
+        static void Guard(Action a)
         {
             // The error is logged first and then shown; Error unwraps TargetInvocationException,
             // which InvokeMember wraps around the real COM exception.
