@@ -585,9 +585,9 @@ namespace CyriVex.ERechnung.OutlookAddin
             int b = html.IndexOf("<body", StringComparison.OrdinalIgnoreCase);
             // Inserted after the '>' of the opening body tag, not after "<body", because the tag
             // may carry attributes.
-            int i2 = b < 0 ? -1 : html.IndexOf('>', b);
+            int end = b < 0 ? -1 : html.IndexOf('>', b);
             // Without a body tag the block is placed in front of the whole HTML.
-            return i2 >= 0 ? html.Insert(i2 + 1, sb.ToString()) : sb + html;
+            return end >= 0 ? html.Insert(end + 1, sb.ToString()) : sb + html;
         }
 
         // Bericht für die Fehlersuche am Arbeitsplatz.  Fügt einer Mail nichts
@@ -612,14 +612,14 @@ namespace CyriVex.ERechnung.OutlookAddin
             {
                 // Paths are separated by '|', which cannot appear in Windows paths.
                 Dictionary<string, object> r = Api.Check(new List<string>(paths.Split('|')));
-                StringBuilder bu = new StringBuilder();
+                StringBuilder sb = new StringBuilder();
                 // A JSON array is deserialized by JavaScriptSerializer as ArrayList, and its
                 // objects as Dictionary<string, object>.
                 ArrayList results = r["results"] as ArrayList;
                 if (results != null)
                     foreach (object o in results)
-                        bu.AppendLine(Convert.ToString(((Dictionary<string, object>)o)["report"]));
-                return bu.ToString();
+                        sb.AppendLine(Convert.ToString(((Dictionary<string, object>)o)["report"]));
+                return sb.ToString();
             }
             catch (Exception e) { return "Fehler: " + e.Message; }
         }
