@@ -50,8 +50,7 @@ namespace CyriVex.ERechnung.OutlookAddin
             {
                 // Folder of the add-in DLL; the viewer exe is looked for one level above it.
                 string dir = Path.GetDirectoryName(new Uri(typeof(Api).Assembly.CodeBase).LocalPath);
-                string exe = Path.Combine(Path.GetDirectoryName(dir), "QUADATO E-Rechnung.exe");
-                return exe;
+                return Path.Combine(Path.GetDirectoryName(dir), "QUADATO E-Rechnung.exe");
             }
         }
 

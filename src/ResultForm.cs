@@ -296,10 +296,9 @@ namespace CyriVex.ERechnung.OutlookAddin
             var list = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Width = w, Margin = new Padding(0, Px(6), 0, 0) };
             int shown = 0;
             int h = 0;
-            int section = 0;
             // Both passes fill one list. Section 0 holds the picks with findings and section 1
             // holds plain attachments, so plain ones always come last.
-            for (; section < 2; section++)   // 0: items with findings, 1: info-only
+            for (int section = 0; section < 2; section++)   // 0: items with findings, 1: info-only
             {
                 bool info = section == 1;
                 bool any = false;
@@ -307,9 +306,9 @@ namespace CyriVex.ERechnung.OutlookAddin
                 // A section without picks gets no header.
                 if (!any) continue;
                 // one group header + a checkbox per file
-                var head2 = Lbl(info ? "Bitte um E-Rechnung – fehlende strukturierte Daten sind für sich allein kein festgestellter Rechnungsfehler" : "Festgestellte Prüffehler", w - Px(24), 9.5f, FontStyle.Bold, Color.FromArgb(60, 60, 60));
-                list.Controls.Add(head2);
-                h += head2.GetPreferredSize(new Size(w - Px(24), 0)).Height + head2.Margin.Vertical;
+                var sectionHead = Lbl(info ? "Bitte um E-Rechnung – fehlende strukturierte Daten sind für sich allein kein festgestellter Rechnungsfehler" : "Festgestellte Prüffehler", w - Px(24), 9.5f, FontStyle.Bold, Color.FromArgb(60, 60, 60));
+                list.Controls.Add(sectionHead);
+                h += sectionHead.GetPreferredSize(new Size(w - Px(24), 0)).Height + sectionHead.Margin.Vertical;
                 foreach (var p in picks)
                     if (p.Plain == info)
                     {
@@ -374,7 +373,7 @@ namespace CyriVex.ERechnung.OutlookAddin
             // The context is captured on the UI thread so that the results are posted back to it
             // from the pool thread.
             var ui = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
-            System.Threading.ThreadPool.QueueUserWorkItem(delegate
+            ThreadPool.QueueUserWorkItem(delegate
             {
                 var done = new List<KeyValuePair<int, Dictionary<string, object>>>();
                 Exception error = null;
@@ -423,7 +422,7 @@ namespace CyriVex.ERechnung.OutlookAddin
                         string s = S(Connect.TryGet(item, "Subject"));
                         // Without a subject the file is named "E-Mail".
                         string f = Path.Combine(Connect.NewDir(), Connect.Safe(s.Length > 0 ? s : "E-Mail") + ".msg");
-                        Connect.Call(item, "SaveAs", f, 9 /* olMsg */);
+                        Connect.Call(item, "SaveAs", f, 9 /* olMSGUnicode */);
                         files = new List<string> { f };
                     }
                     catch (Exception ex) { Diag.Failed(ex); }
